@@ -9,24 +9,18 @@ using System.Windows.Forms;
 
 using Framework.Activation;
 
-using cyviRix.Framework.DataSecurity;
 using cyviRix.Framework.Interfaces;
-using cyviRix.Framework.Linq;
-using cyviRix.Framework.Logging;
 using cyviRix.Framework.Service;
 using cyviRix.Framework.Xml;
 using cyviRix.Framework.Exceptions;
 using cyviRix.Prm.BusinessObject;
-using ICSharpCode.SharpZipLib.Zip;
 
 
 using Microsoft.Owin;
 
 using Neo;
-using Neo.ApplicationFramework.Common;
 using Neo.Core;
 using Neo.Core.Util;
-using Neo.FrameworkBO;
 using Neo.Framework;
 using Neo.Database;
 
