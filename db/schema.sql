@@ -62,26 +62,24 @@ CREATE TABLE ListProductParameter (
     IntegerValue INT
 );
 
--- MeasureUid: a comma-separated list of measure uids. Each procedure returns the comma-separated
--- MeasureIDs or MeasureNames of its batch type's measures among them, NULL when there are none.
+-- MeasureUid: a comma-separated list of measure uids. Each Get procedure returns the
+-- comma-separated MeasureIDs or MeasureNames of its batch type's measures among them, NULL when
+-- there are none.
+DROP PROCEDURE IF EXISTS GetMeasureList;
+CREATE PROCEDURE GetMeasureList(IN batchType VARCHAR(50), IN MeasureUid TEXT, IN names BOOL)
+    SELECT GROUP_CONCAT(IF(names, m.MeasureName, m.MeasureID) ORDER BY m.MeasureID) FROM Measure m WHERE m.BatchType = batchType AND FIND_IN_SET(m.MeasureUid, MeasureUid);
 DROP PROCEDURE IF EXISTS CQMGetMeasureIDs;
-CREATE PROCEDURE CQMGetMeasureIDs(IN MeasureUid TEXT)
-    SELECT GROUP_CONCAT(m.MeasureID ORDER BY m.MeasureID) FROM Measure m WHERE m.BatchType = 'CQM' AND FIND_IN_SET(m.MeasureUid, MeasureUid);
+CREATE PROCEDURE CQMGetMeasureIDs(IN MeasureUid TEXT) CALL GetMeasureList('CQM', MeasureUid, FALSE);
 DROP PROCEDURE IF EXISTS PQRSGetMeasureIDs;
-CREATE PROCEDURE PQRSGetMeasureIDs(IN MeasureUid TEXT)
-    SELECT GROUP_CONCAT(m.MeasureID ORDER BY m.MeasureID) FROM Measure m WHERE m.BatchType = 'PQRS' AND FIND_IN_SET(m.MeasureUid, MeasureUid);
+CREATE PROCEDURE PQRSGetMeasureIDs(IN MeasureUid TEXT) CALL GetMeasureList('PQRS', MeasureUid, FALSE);
 DROP PROCEDURE IF EXISTS HEDISGetMeasureIDs;
-CREATE PROCEDURE HEDISGetMeasureIDs(IN MeasureUid TEXT)
-    SELECT GROUP_CONCAT(m.MeasureID ORDER BY m.MeasureID) FROM Measure m WHERE m.BatchType = 'HEDIS' AND FIND_IN_SET(m.MeasureUid, MeasureUid);
+CREATE PROCEDURE HEDISGetMeasureIDs(IN MeasureUid TEXT) CALL GetMeasureList('HEDIS', MeasureUid, FALSE);
 DROP PROCEDURE IF EXISTS CQMGetMeasureNames;
-CREATE PROCEDURE CQMGetMeasureNames(IN MeasureUid TEXT)
-    SELECT GROUP_CONCAT(m.MeasureName ORDER BY m.MeasureID) FROM Measure m WHERE m.BatchType = 'CQM' AND FIND_IN_SET(m.MeasureUid, MeasureUid);
+CREATE PROCEDURE CQMGetMeasureNames(IN MeasureUid TEXT) CALL GetMeasureList('CQM', MeasureUid, TRUE);
 DROP PROCEDURE IF EXISTS PQRSGetMeasureNames;
-CREATE PROCEDURE PQRSGetMeasureNames(IN MeasureUid TEXT)
-    SELECT GROUP_CONCAT(m.MeasureName ORDER BY m.MeasureID) FROM Measure m WHERE m.BatchType = 'PQRS' AND FIND_IN_SET(m.MeasureUid, MeasureUid);
+CREATE PROCEDURE PQRSGetMeasureNames(IN MeasureUid TEXT) CALL GetMeasureList('PQRS', MeasureUid, TRUE);
 DROP PROCEDURE IF EXISTS HEDISGetMeasureNames;
-CREATE PROCEDURE HEDISGetMeasureNames(IN MeasureUid TEXT)
-    SELECT GROUP_CONCAT(m.MeasureName ORDER BY m.MeasureID) FROM Measure m WHERE m.BatchType = 'HEDIS' AND FIND_IN_SET(m.MeasureUid, MeasureUid);
+CREATE PROCEDURE HEDISGetMeasureNames(IN MeasureUid TEXT) CALL GetMeasureList('HEDIS', MeasureUid, TRUE);
 
 DROP PROCEDURE IF EXISTS ClearDocumentBatchErrors;
 CREATE PROCEDURE ClearDocumentBatchErrors(IN documentBatchUid CHAR(36))
