@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
@@ -22,14 +23,13 @@ namespace cyviRix.PQRS.ServerUtil
                 DocumentBatch documentBatch = oc.GetObjectFromTable<DocumentBatch>(documentBatchUid);
                 XmlDocument paramsXmlDoc = new XmlDocument();
                 paramsXmlDoc.LoadXml(documentBatch.ReportParametersXml);
-                string measureIDs = DocumentBatchAggregate.GetMeasureIDs(oc, DocumentBatchAggregate.GetXmlValue<string>(paramsXmlDoc, "/parameters/MeasureUid", ""), documentBatch.BatchType);
 
                 XElement document = new XElement("AggregateIntermediate",
                     new XAttribute("DocumentBatchUid", documentBatchUid),
                     new XAttribute("StartDate", DocumentBatchAggregate.GetXmlValue<string>(paramsXmlDoc, "/parameters/StartDate", "")),
                     new XAttribute("EndDate", DocumentBatchAggregate.GetXmlValue<string>(paramsXmlDoc, "/parameters/EndDate", "")),
                     new XAttribute("Provider", DocumentBatchAggregate.GetXmlValue<string>(paramsXmlDoc, "/parameters/Provider", "")),
-                    measureIDs.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(id => new XElement("Measure", new XAttribute("ID", id))));
+                    MeasureElements(oc, paramsXmlDoc, documentBatch.BatchType));
 
                 foreach (DocumentBatchPatient batchPatient in new DocumentBatchPatientFactory(oc).Find("DocumentBatchUid = {0} and PatientReportXml != {1} and Error = {1}", documentBatchUid, null))
                 {
@@ -42,6 +42,13 @@ namespace cyviRix.PQRS.ServerUtil
                 }
                 return document.ToString();
             }
+        }
+
+        /// <summary>A Measure element for each MeasureID of the batch type among the parameters' MeasureUid.</summary>
+        internal static IEnumerable<XElement> MeasureElements(ObjectContext oc, XmlDocument paramsXmlDoc, string batchType)
+        {
+            string measureIDs = DocumentBatchAggregate.GetMeasureIDs(oc, DocumentBatchAggregate.GetXmlValue<string>(paramsXmlDoc, "/parameters/MeasureUid", ""), batchType);
+            return measureIDs.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(id => new XElement("Measure", new XAttribute("ID", id)));
         }
 
         public void Dispose()

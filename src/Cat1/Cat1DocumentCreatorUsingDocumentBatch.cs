@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using cyviRix.Framework.Exceptions;
@@ -31,7 +30,6 @@ namespace PQRSUtil.Cat1.Service
                 DocumentBatch documentBatch = batchPatient.DocumentBatch;
                 XmlDocument paramsXmlDoc = new XmlDocument();
                 paramsXmlDoc.LoadXml(documentBatch.ReportParametersXml);
-                string measureIDs = DocumentBatchAggregate.GetMeasureIDs(oc, DocumentBatchAggregate.GetXmlValue<string>(paramsXmlDoc, "/parameters/MeasureUid", ""), documentBatch.BatchType);
 
                 XElement intermediate = new XElement("PatientIntermediate",
                     new XAttribute("DocumentType", documentType),
@@ -40,7 +38,7 @@ namespace PQRSUtil.Cat1.Service
                     new XAttribute("BirthDate", patient.BirthDate.ToString("yyyy-MM-dd")),
                     new XAttribute("StartDate", reportStart.ToString("yyyy-MM-dd")),
                     new XAttribute("EndDate", reportEnd.ToString("yyyy-MM-dd")),
-                    measureIDs.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(id => new XElement("Measure", new XAttribute("ID", id))));
+                    AggregateReportGenerator.MeasureElements(oc, paramsXmlDoc, documentBatch.BatchType));
 
                 batchPatient.PatientReportXml = new DocumentBatchIndividual().GenerateFinalPatientReportXml(oc, intermediate.ToString(), documentBatch.BatchType);
                 oc.SaveChanges();
