@@ -67,6 +67,8 @@ namespace cyviRix.PQRS.ServerUtil
             using (ObjectContext oc = dbContext.GetObjectContext("DocumentBatchServerUtil.HandleHyperlinkClicked", true))
             {
                 DocumentBatch documentBatch = new DocumentBatchFactory(oc).FindFirst("DocumentBatchUid={0}", DocumentBatchUid);
+                if (documentBatch == null)
+                    throw new DeveloperException("The Document Batch for " + DocumentBatchUid.ToString() + " could not be loaded.");
 
                 // Links are matched by their suffix, so any path that ends in GoToSummary shows
                 // the summary. Links that match neither suffix get the placeholder page with a
@@ -165,10 +167,11 @@ namespace cyviRix.PQRS.ServerUtil
                 if (context != null)
                     context.Response.ContentType = "text/html";
 
-                // When xml is true, the final export XML is shown as HTML. Otherwise the summary
-                // is rendered through the Cat3_XSL stylesheet.
+                // When xml is true, the final export XML is shown as HTML; with no final XSLT
+                // configured, that is the summary unchanged. Otherwise the summary is rendered
+                // through the Cat3_XSL stylesheet.
                 if (xml)
-                    return XmlTransform.RenderXmlToHtml(XmlTransform.Transform(docBatch.SummaryReportXml, lrm.Cat3_Final_XSLT));
+                    return XmlTransform.RenderXmlToHtml(GenerateSummaryReportExportXml(oc, docBatch.SummaryReportXml, docBatch.BatchType));
                 else
                     return XmlTransform.Transform(docBatch.SummaryReportXml, lrm.Cat3_XSL);
             }
@@ -185,9 +188,10 @@ namespace cyviRix.PQRS.ServerUtil
             {
                 DocumentBatch docBatch = oc.GetObjectFromTable<DocumentBatch>(DocumentBatchUid);
 
-                // A batch is generated only if it has no summary and no recorded error. Once an
-                // error is stored, later runs skip the batch until Aggregate_Error is cleared.
-                if (String.IsNullOrEmpty(docBatch.SummaryReportXml) && String.IsNullOrEmpty(docBatch.Aggregate_Error))
+                // A batch is generated only if it exists, has no summary and no recorded error.
+                // Once an error is stored, later runs skip the batch until Aggregate_Error is
+                // cleared.
+                if (docBatch != null && String.IsNullOrEmpty(docBatch.SummaryReportXml) && String.IsNullOrEmpty(docBatch.Aggregate_Error))
                 {
                     try
                     {
@@ -320,9 +324,8 @@ namespace cyviRix.PQRS.ServerUtil
 
             try
             {
-                // await rethrows the exception from inside the task rather than wrapping it. Only
-                // an exception that is itself an AggregateException is caught below, and any other
-                // exception reaches the caller.
+                // await rethrows the exception from inside the task rather than wrapping it, so
+                // any exception is caught below and its message returned.
                 await Task.Run(() =>
                 {
                     using (ObjectContext oc = dbContext.GetObjectContext("GenerateAggregateAsync", true))
@@ -426,7 +429,7 @@ namespace cyviRix.PQRS.ServerUtil
                 // An empty string signals success to the caller.
                 return "";
             }
-            catch (AggregateException ae)
+            catch (Exception ae)
             {
                 return ae.Message;
             }

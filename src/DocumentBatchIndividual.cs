@@ -84,6 +84,8 @@ namespace cyviRix.PQRS.ServerUtil
             System.Xml.Xsl.XslCompiledTransform xslt = new System.Xml.Xsl.XslCompiledTransform();
 
             cyviRix.Prm.BusinessObject.ListRuleMeasure listRuleMeasures = (new cyviRix.Prm.BusinessObject.ListRuleMeasureFactory(oc)).FindFirst("Name = {0}", batchType);
+            if (listRuleMeasures == null)
+                throw new DeveloperException("Null or Invalid ListRuleMeasure record. BatchType = " + batchType);
 
             string finalXml = XmlTransform.Transform(intermediateXml, listRuleMeasures.Cat1_XSLT);
             return finalXml;

@@ -69,12 +69,13 @@ namespace Tests
         }
 
         [Fact]
-        public async Task GenerateDocumentBatchAggregateAsyncMakesTheSummaryAndAnswersEmpty()
+        public async Task GenerateDocumentBatchAggregateAsyncMakesTheSummaryAndAnswersEmptyOrTheError()
         {
             Guid batch = ReportedBatch();
 
             Assert.Equal("", await new DocumentBatchAggregate().GenerateDocumentBatchAggregateAsync(Rows.DBContext, batch));
             Assert.Equal("M1=2 M2=2", Measures(batch, "SummaryReportXml", "Measure", "Total"));
+            Assert.StartsWith("No aggregate report GeneratorAQN found", await new DocumentBatchAggregate().GenerateDocumentBatchAggregateAsync(Rows.DBContext, Rows.Batch("NOGENERATOR", Rows.Parameters("Dr Lee"))));
         }
 
         [Fact]
@@ -89,6 +90,12 @@ namespace Tests
             Assert.Contains("\"Parse.htm/prmLinkTotals?DocumentBatchUid=" + batch + "&amp;MeasureID=M1\">7</a>", new DocumentBatchAggregate().GetAggregateHmtl(Rows.DBContext, context, batch, false));
             Assert.Equal("text/html", context.Response.ContentType);
             Assert.Contains("&lt;measure id=&quot;M1&quot; reportedPatients=&quot;7&quot; /&gt;", new DocumentBatchAggregate().GetAggregateHmtl(Rows.DBContext, context, batch, true));
+
+            // A batch type with an empty final export stylesheet shows the summary unchanged.
+            Guid plain = Rows.Batch("NOFINAL", null);
+            Rows.Sql("INSERT INTO ListRuleMeasure (RuleMeasureUid, Name, Cat3_Final_XSLT) VALUES (UUID(), 'NOFINAL', '')");
+            Rows.Sql("UPDATE DocumentBatch SET SummaryReportXml = '<AggregateSummary/>' WHERE DocumentBatchUid = @0", plain);
+            Assert.Contains("&lt;AggregateSummary /&gt;", new DocumentBatchAggregate().GetAggregateHmtl(Rows.DBContext, null, plain, true));
         }
 
         [Fact]
