@@ -81,14 +81,11 @@ namespace cyviRix.PQRS.ServerUtil
             XmlDocument document = new XmlDocument();
             document.LoadXml(intermediateXml);
 
-            System.Xml.Xsl.XslCompiledTransform xslt = new System.Xml.Xsl.XslCompiledTransform();
-
-            cyviRix.Prm.BusinessObject.ListRuleMeasure listRuleMeasures = (new cyviRix.Prm.BusinessObject.ListRuleMeasureFactory(oc)).FindFirst("Name = {0}", batchType);
-            if (listRuleMeasures == null)
+            cyviRix.Prm.BusinessObject.ListRuleMeasure listRuleMeasure = (new cyviRix.Prm.BusinessObject.ListRuleMeasureFactory(oc)).FindFirst("Name = {0}", batchType);
+            if (listRuleMeasure == null)
                 throw new DeveloperException("Null or Invalid ListRuleMeasure record. BatchType = " + batchType);
 
-            string finalXml = XmlTransform.Transform(intermediateXml, listRuleMeasures.Cat1_XSLT);
-            return finalXml;
+            return XmlTransform.Transform(intermediateXml, listRuleMeasure.Cat1_XSLT);
         }
 
         /// <summary>
