@@ -440,15 +440,15 @@ namespace cyviRix.PQRS.ServerUtil
         {
             using (ObjectContext oc = DBContext.GetObjectContext("DocumentBatchServerUtil.GetBatchDetails", true))
             {
-                string MeasureString = "";
-                string SqlGetMeasureNames = "[PQRSGetBatchStatus]";
+                string BatchStatusString = "";
+                string SqlGetBatchStatus = "[PQRSGetBatchStatus]";
 
-                DbObjectContextCommand cmd1 = new DbObjectContextCommand(SqlGetMeasureNames);
+                DbObjectContextCommand cmd1 = new DbObjectContextCommand(SqlGetBatchStatus);
                 cmd1.AddParameter("@DocumentBatchUid", documentBatchUid);
                 // A result that is not a string, such as null or DBNull, yields an empty string.
                 object obj = oc.ExecuteScalar(cmd1);
-                if (obj is String) MeasureString = obj.ToString();
-                return MeasureString;
+                if (obj is String) BatchStatusString = obj.ToString();
+                return BatchStatusString;
             }
         }
 
