@@ -315,8 +315,8 @@ namespace cyviRix.PQRS.ServerUtil
         }
         
         /// <summary>
-        /// This is the same pipeline as GenerateDocumentBatchAggregate, run on a worker thread and
-        /// reading extra parameters. An empty string means success. A batch uid that is not found
+        /// This is the same pipeline as GenerateDocumentBatchAggregate, run on a worker thread.
+        /// An empty string means success. A batch uid that is not found
         /// also returns an empty string and does nothing.
         /// </summary>
         public async Task<string> GenerateDocumentBatchAggregateAsync(IDBContext dbContext, Guid dbUid)
@@ -334,9 +334,6 @@ namespace cyviRix.PQRS.ServerUtil
 
                         if (db != null)
                         {
-                            // These stay at DateTime.MinValue when the parameter is missing or
-                            // empty.
-                            DateTime startDate = DateTime.MinValue, endDate = DateTime.MinValue;
                             string measureUids = "", measureNames = "";
 
                             XmlDocument paramsXmlDoc = new XmlDocument();
@@ -344,24 +341,16 @@ namespace cyviRix.PQRS.ServerUtil
                             string startDateString = GetXmlValue<string>(paramsXmlDoc, "/parameters/StartDate", "");
                             if (!string.IsNullOrEmpty(startDateString))
                             {
-                                startDate = DateTime.Parse(startDateString);
+                                DateTime.Parse(startDateString);
                             }
                             string endDateString = GetXmlValue<string>(paramsXmlDoc, "/parameters/EndDate", "");
                             if (!string.IsNullOrEmpty(endDateString))
                             {
-                                endDate = DateTime.Parse(endDateString);
+                                DateTime.Parse(endDateString);
                             }
                             measureUids = GetXmlValue<string>(paramsXmlDoc, "/parameters/MeasureUid", "");
-                            string measureIDs = GetMeasureIDs(db.Context, measureUids, db.BatchType);
-                            string providerUid = GetXmlValue<string>(paramsXmlDoc, "/parameters/ProviderUid", "");
+                            GetMeasureIDs(db.Context, measureUids, db.BatchType);
                             string provider = GetXmlValue<string>(paramsXmlDoc, "/parameters/Provider", "");
-                            string providerOption = GetXmlValue<string>(paramsXmlDoc, "/parameters/ProviderOption", "");
-                            string payerUid = GetXmlValue<string>(paramsXmlDoc, "/parameters/PayerUid", "");
-                            string payer = GetXmlValue<string>(paramsXmlDoc, "/parameters/Payer", "");
-                            string serviceSiteUid = GetXmlValue<string>(paramsXmlDoc, "/parameters/ServiceSiteUid", "");
-                            string serviceSite = GetXmlValue<string>(paramsXmlDoc, "/parameters/ServiceSite", "");
-                            string financialCenterUid = GetXmlValue<string>(paramsXmlDoc, "/parameters/FinancialCenterUid", "");
-                            string financialCenter = GetXmlValue<string>(paramsXmlDoc, "/parameters/FinancialCenter", "");
 
 
                             // Measure names are looked up only when a default description is
@@ -418,8 +407,7 @@ namespace cyviRix.PQRS.ServerUtil
 
                             if (!Cancel)
                             {
-                                string summaryReportExportXml = GenerateSummaryReportExportXml(db.Context, summaryReportXml, db.BatchType);
-                                db.SummaryReportExportXml = summaryReportExportXml;
+                                db.SummaryReportExportXml = GenerateSummaryReportExportXml(db.Context, summaryReportXml, db.BatchType);
                                 db.Context.SaveChanges(true, 30);
                             }
                         }
@@ -429,9 +417,9 @@ namespace cyviRix.PQRS.ServerUtil
                 // An empty string signals success to the caller.
                 return "";
             }
-            catch (Exception ae)
+            catch (Exception e)
             {
-                return ae.Message;
+                return e.Message;
             }
         }
 
