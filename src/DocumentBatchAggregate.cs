@@ -95,7 +95,7 @@ namespace cyviRix.PQRS.ServerUtil
             return retVal;
         }
 
-        #region New for CQM_HTTP_Handle_prmTotals
+        #region prmLinkTotals Links
         // handles prmLinkTotals links by rendering the patient detail for the selected totals
         protected object[] HandleHyperLinkPrmLinkTotals(ObjectContext oc, DocumentBatch batch, string linkContents, string queryString, string batchType)
         {
